@@ -145,6 +145,8 @@ namespace talnoLor
         {
             // Enable font use under Windows when necessary
             GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            // Where there is no Windows fonts folder, fontconfig picks the font files instead.
+            GlobalFontSettings.FallbackFontResolver ??= new FontConfigFontResolver();
 
             // The angle, position and size all derive from the page's reported Width and Height in
             // points.
