@@ -69,7 +69,7 @@ namespace talnoLor.Tests
             foreach (PdfPage page in ProgramRun.Open(output).Pages)
             {
                 Assert.Equal(400, ProgramRun.Images(page).Single().Elements.GetInteger("/Width"));
-                var draw = ProgramRun.ImageDraws(page).Single();
+                var draw = ProgramRun.Draws(page, "Do").Single();
                 // Drawn in the stream before the page's own content, so the content paints over it.
                 Assert.Equal(0, draw.Stream);
                 double[] m = draw.Matrix;
@@ -109,7 +109,7 @@ namespace talnoLor.Tests
             PdfDictionary drawn = ProgramRun.Images(page).Single();
             Assert.Equal(100, drawn.Elements.GetInteger("/Width"));
             Assert.Equal(50, drawn.Elements.GetInteger("/Height"));
-            var draw = ProgramRun.ImageDraws(page).Single();
+            var draw = ProgramRun.Draws(page, "Do").Single();
             Assert.Equal(1, draw.Stream);
             double[] m = draw.Matrix;
             // Half the page width, 20 points in from the top-left corner, upright.
@@ -128,7 +128,7 @@ namespace talnoLor.Tests
 
             run.Run(output, input, "watermark", config);
 
-            var draws = ProgramRun.ImageDraws(ProgramRun.Open(output).Pages[0]);
+            var draws = ProgramRun.Draws(ProgramRun.Open(output).Pages[0], "Do");
             double tileWidth = 595 * 0.2;
             double[] columns = draws.Select(d => Math.Round(d.Matrix[4], 3)).Distinct().OrderBy(x => x).ToArray();
             double[] rows = draws.Select(d => Math.Round(d.Matrix[5], 3)).Distinct().OrderBy(y => y).ToArray();

@@ -164,10 +164,11 @@ namespace talnoLor.Tests
         }
 
         /// <summary>
-        /// Each image drawn on a page, as the content stream it is in and the matrix that maps the
-        /// unit square onto the page (a, b, c, d, e, f in PDF points, origin bottom-left).
+        /// Each use of a drawing operator on a page (Do for an image, Tj for text), as the content
+        /// stream it is in and the current matrix then (a, b, c, d, e, f in PDF points, origin
+        /// bottom-left; for an image it maps the unit square onto the page).
         /// </summary>
-        public static List<(int Stream, double[] Matrix)> ImageDraws(PdfPage page)
+        public static List<(int Stream, double[] Matrix)> Draws(PdfPage page, string drawOperator)
         {
             var draws = new List<(int Stream, double[] Matrix)>();
             List<string> streams = ContentStreams(page);
@@ -203,9 +204,10 @@ namespace talnoLor.Tests
                                 m[4] * current[1] + m[5] * current[3] + current[5],
                             };
                             break;
-                        case "Do":
-                            draws.Add((stream, current));
-                            break;
+                    }
+                    if (token == drawOperator)
+                    {
+                        draws.Add((stream, current));
                     }
                     if (!token.StartsWith("/"))
                     {
@@ -214,6 +216,27 @@ namespace talnoLor.Tests
                 }
             }
             return draws;
+        }
+
+        /// <summary>
+        /// The page's one font: its PDF name, and the macStyle bits (1 bold, 2 italic) of the
+        /// embedded TrueType file's head table.
+        /// </summary>
+        public static (string BaseFont, int MacStyle) EmbeddedFont(PdfPage page)
+        {
+            PdfDictionary fonts = page.Resources.Elements.GetDictionary("/Font");
+            var font = (PdfDictionary)((PdfReference)fonts.Elements.Values.Single()).Value;
+            byte[] file = font.Elements.GetDictionary("/FontDescriptor").Elements.GetDictionary("/FontFile2").Stream.UnfilteredValue;
+            int tableCount = (file[4] << 8) | file[5];
+            for (int record = 12; record < 12 + 16 * tableCount; record += 16)
+            {
+                if (Encoding.ASCII.GetString(file, record, 4) == "head")
+                {
+                    int head = (file[record + 8] << 24) | (file[record + 9] << 16) | (file[record + 10] << 8) | file[record + 11];
+                    return (font.Elements.GetName("/BaseFont"), (file[head + 44] << 8) | file[head + 45]);
+                }
+            }
+            throw new InvalidDataException("The embedded font has no head table");
         }
 
         public void Dispose()
