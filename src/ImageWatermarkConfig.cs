@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace talnoLor
@@ -140,17 +141,16 @@ namespace talnoLor
 
                     // Keys are matched regardless of case. Unknown keys are ignored without a
                     // warning. When a key repeats, the last valid occurrence wins.
-                    switch (key.ToLower())
+                    switch (key.ToLowerInvariant())
                     {
                         case "imagepath":
                             config.ImagePath = value;
                             break;
 
                         case "scalepercent":
-                            // double.TryParse uses the current culture, so "75.5" may fail to
-                            // parse where the locale uses a decimal comma. A failed parse keeps
-                            // the previous value.
-                            if (double.TryParse(value, out double sp))
+                            // The invariant culture reads "75.5" the same on every machine. A
+                            // failed parse keeps the previous value.
+                            if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double sp))
                                 config.ScalePercent = Math.Max(0, Math.Min(200, sp));
                             break;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace talnoLor
@@ -199,7 +200,7 @@ namespace talnoLor
                             if (value.EndsWith("%"))
                             {
                                 var trimmed = value.Substring(0, value.Length - 1).Trim();
-                                if (double.TryParse(trimmed, out double pct))
+                                if (double.TryParse(trimmed, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double pct))
                                 {
                                     config.FontSizePercent = Math.Max(0, Math.Min(100, pct));
                                     config.UseFontSizePercent = true;

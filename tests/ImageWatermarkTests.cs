@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -149,7 +150,20 @@ namespace talnoLor.Tests
                 "ScalePercent=500\nTRANSPARENCY=-5\ntilespacingx=0\nMaxImageHeight=-3\n" +
                 "Angle=10\nangle=ten\nPosition=bottomright\nPosition=Middle\nEnableTiling=yes\n");
 
-            ImageWatermarkConfig read = ImageWatermarkConfig.ReadFromFile(config);
+            // Turkish lowercases I to a dotless i and writes decimals with a comma; the file's keys
+            // and numbers are read the same in every culture.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            ImageWatermarkConfig read;
+            try
+            {
+                read = ImageWatermarkConfig.ReadFromFile(config);
+                Assert.Equal(12.5, ImageWatermarkConfig.ReadFromFile(run.MakeFile("scale.txt", "scalepercent=12.5\n")).ScalePercent);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(image, read.ImagePath);
             Assert.Equal(200, read.ScalePercent);

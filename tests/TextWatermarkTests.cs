@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -98,6 +99,18 @@ namespace talnoLor.Tests
             read = WatermarkConfig.ReadFromFile(run.MakeFile("back.txt", "fontsize=5%\nfontsize=30\n"));
 
             Assert.Equal(30, read.GetActualFontSize(600, 800));
+
+            // A decimal point reads the same where the culture writes decimals with a comma.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(2.5, WatermarkConfig.ReadFromFile(run.MakeFile("point.txt", "fontsize=2.5%\n")).FontSizePercent);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
