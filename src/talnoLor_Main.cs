@@ -11,6 +11,7 @@ namespace talnoLor
             int? watermarkSizeIndex = null;
             int? watermarkFontIndex = null;
             int? watermarkStyleIndex = null;
+            int? ignoredWatermarkIndex = null;
             string watermarkImagePath = null;
             string watermarkText = null;
             ImageWatermarkConfig watermarkImageConfig = null;
@@ -61,8 +62,9 @@ namespace talnoLor
                             {
                                 // Clearing the index means no Watermark object is created, so an
                                 // unsupported image file is reported and then ignored rather than
-                                // drawn. Its argument slots are no longer reserved either, so the
-                                // merge loop will try to open both as inputs.
+                                // drawn. Its argument slots stay reserved, so the merge loop does
+                                // not open them as inputs.
+                                ignoredWatermarkIndex = watermarkIndex;
                                 watermarkIndex = null;
                                 Console.WriteLine("Error, Watermark must be a supported image format (PNG, JPG, BMP, GIF, TIFF) or a config file (TXT, CFG, CONFIG)");
                             }
@@ -78,7 +80,10 @@ namespace talnoLor
                     }
                     catch
                     {
-                        Console.WriteLine("Error, Watermark image location must follow watermark argument");
+                        // A config file that cannot be read is reported and ignored in the same way.
+                        Console.WriteLine("Error, Unable to read watermark file: {0}", watermarkImagePath);
+                        ignoredWatermarkIndex = watermarkIndex;
+                        watermarkIndex = null;
                     }
                 }
                 else if ((args[i] == "watermark_size") && ((i + 1) < args.Length))
@@ -167,7 +172,8 @@ namespace talnoLor
                 watermarkAngleIndex,
                 watermarkSizeIndex,
                 watermarkFontIndex,
-                watermarkStyleIndex);
+                watermarkStyleIndex,
+                ignoredWatermarkIndex);
             Watermark watermark = watermarkIndex != null ? new Watermark() : null;
 
             for (int input = 1; input < args.Length; input++)

@@ -83,13 +83,25 @@ namespace talnoLor.Tests
         }
 
         [Fact]
-        public void ImageWatermarkFromPath_FileOfAnotherKind_IsReported()
+        public void Watermark_FileThatCannotBeUsed_IsReportedAndTheMergeCompletesWithoutIt()
         {
             string input = run.MakePdf("a.pdf", (595, 842));
             string webp = run.MakeFile("logo.webp", "RIFF");
+            string config = run.MakeFile("mark.txt", "text=SECRET\n");
+            string output = run.PathOf("out.pdf");
 
-            Assert.StartsWith("Error, Watermark must be a supported image format",
-                run.Run(run.PathOf("out.pdf"), input, "watermark", webp));
+            Assert.Equal("Error, Watermark must be a supported image format (PNG, JPG, BMP, GIF, TIFF) or a config file (TXT, CFG, CONFIG)" +
+                Environment.NewLine + "PDF merged successfully!", run.Run(output, input, "watermark", webp).Trim());
+            Assert.Empty(ProgramRun.ContentStreams(ProgramRun.Open(output).Pages[0]).Skip(1));
+
+            // Another program holds the config file open for writing, so it cannot be read.
+            File.Delete(output);
+            using (new FileStream(config, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.Equal("Error, Unable to read watermark file: " + config + Environment.NewLine + "PDF merged successfully!",
+                    run.Run(output, input, "watermark", config).Trim());
+            }
+            Assert.Empty(ProgramRun.ContentStreams(ProgramRun.Open(output).Pages[0]).Skip(1));
         }
 
         [Fact]
