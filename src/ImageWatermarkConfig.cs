@@ -165,17 +165,16 @@ namespace talnoLor
                             break;
 
                         case "position":
-                            var normalizedPos = value.Trim();
                             // A value outside the five names is ignored, and the previous Position
                             // is kept. The casing from the file is stored as written; the renderer
                             // lowercases it before comparing.
-                            if (normalizedPos.Equals("Center", StringComparison.OrdinalIgnoreCase) ||
-                                normalizedPos.Equals("TopLeft", StringComparison.OrdinalIgnoreCase) ||
-                                normalizedPos.Equals("TopRight", StringComparison.OrdinalIgnoreCase) ||
-                                normalizedPos.Equals("BottomLeft", StringComparison.OrdinalIgnoreCase) ||
-                                normalizedPos.Equals("BottomRight", StringComparison.OrdinalIgnoreCase))
+                            if (value.Equals("Center", StringComparison.OrdinalIgnoreCase) ||
+                                value.Equals("TopLeft", StringComparison.OrdinalIgnoreCase) ||
+                                value.Equals("TopRight", StringComparison.OrdinalIgnoreCase) ||
+                                value.Equals("BottomLeft", StringComparison.OrdinalIgnoreCase) ||
+                                value.Equals("BottomRight", StringComparison.OrdinalIgnoreCase))
                             {
-                                config.Position = normalizedPos;
+                                config.Position = value;
                             }
                             break;
 
